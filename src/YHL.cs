@@ -123,16 +123,16 @@ namespace YHL
             // Waits for isLoaded because the projection reads daily index 1 from dayData.
             if (applyProjection && isLoaded)
             {
-                var penHigh = new Pen(new SolidBrush(Lines[0].Color), Lines[0].Width * 1.5f);
+                using var penHigh = new Pen(Lines[0].Color, Lines[0].Width * 1.5f);
                 float[] dashValues = { 2, 2};
                 penHigh.DashPattern = dashValues;
                 // The segment runs from local midnight to the last tick before the next midnight,
                 // for example from 00:00 to 23:59:59.9999999.
                 args.Graphics.DrawLine(penHigh,
                     ChartSource.GetChartPoint(new TimeValue(DateTime.UtcNow.ToLocalTime().Date, dayData.GetValue(PriceType.High, 1)), ChartSource.FindWindow(this)),
-                    ChartSource.GetChartPoint(new TimeValue(HistoryDataSeries.GetTimeUtc(0).ToLocalTime().Date.AddDays(1).AddTicks(-1), dayData.GetValue(PriceType.High, 1)), ChartSource.FindWindow(this)));
+                    ChartSource.GetChartPoint(new TimeValue(DateTime.UtcNow.ToLocalTime().Date.AddDays(1).AddTicks(-1), dayData.GetValue(PriceType.High, 1)), ChartSource.FindWindow(this)));
 
-                var penLow = new Pen(new SolidBrush(Lines[1].Color), Lines[1].Width * 1.5f);
+                using var penLow = new Pen(Lines[1].Color, Lines[1].Width * 1.5f);
                 penLow.DashPattern = dashValues;
                 args.Graphics.DrawLine(penLow,
                     ChartSource.GetChartPoint(new TimeValue(DateTime.UtcNow.ToLocalTime().Date, dayData.GetValue(PriceType.Low, 1)), ChartSource.FindWindow(this)),
